@@ -29,6 +29,19 @@ public sealed class Patcher : IDisposable
     public int CacheWrites { get; private set; }
 
     /// <summary>
+    /// Only stores its arguments and creates the HttpClient; the root folder may not exist yet.
+    /// </summary>
+    public Patcher(string root, Action<ProgressInfo>? progress, string? testUrl, bool clientRelease, PatchTarget? target)
+    {
+        this.root = Path.GetFullPath(root);
+        this.progress = progress;
+        this.testUrl = testUrl;
+        this.clientRelease = clientRelease;
+        this.target = target;
+        http = new HttpClient();
+    }
+
+    /// <summary>
     /// Fetches and validates the list without touching local files; returns the file count.
     /// </summary>
     public async Task<int> Probe(CancellationToken cancel)
@@ -56,7 +69,7 @@ public sealed class Patcher : IDisposable
 
                 using var response = await http.GetAsync(url.TrimEnd('/') + (clientRelease ? "/client-release.json" : "/manifest.json"), HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 response.EnsureSuccessStatusCode();
-                await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+                using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
                 using var memory = new MemoryStream();
                 var buffer = new byte[32768];
                 int count;
@@ -147,7 +160,7 @@ public sealed class Patcher : IDisposable
     private static async Task<bool> Valid(string path, PatchFile f, CancellationToken cancel)
     {
         if (!File.Exists(path) || new FileInfo(path).Length != f.bytes) return false;
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, true);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, true);
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, cancel)).Equals(f.sha256, StringComparison.OrdinalIgnoreCase);
     }
 
@@ -165,7 +178,7 @@ public sealed class Patcher : IDisposable
             try { cache = JsonSerializer.Deserialize<Dictionary<string, CacheEntry>>(await File.ReadAllTextAsync(cachePath, cancel), new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true }) ?? new(StringComparer.OrdinalIgnoreCase); }
             catch { cache = new(StringComparer.OrdinalIgnoreCase); }
         }
-        cache = new Dictionary<string, CacheEntry>(cache.Where(p => manifest.files.Any(f => f.path == p.Key)), StringComparer.OrdinalIgnoreCase);
+        cache = cache.Where(p => manifest.files.Any(f => f.path == p.Key)).ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         var dirtyEntries = 0;
         // Writes to a temp file and then moves it over the cache, so a crash leaves the old cache
         // or the new one, never half of one. CancellationToken.None keeps a cancel from stopping
@@ -266,6 +279,7 @@ public sealed class Patcher : IDisposable
             }
             if (File.Exists(partial) && (File.GetAttributes(partial) & FileAttributes.ReparsePoint) != 0)
                 throw new PatchFailure("연결된 임시 파일에는 패치를 설치할 수 없습니다.");
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             var partialInfo = File.Exists(partial) ? new FileInfo(partial) : null;
             // A partial file larger than the target cannot be a prefix of it, so it is discarded
             // and the download restarts.
@@ -279,7 +293,7 @@ public sealed class Patcher : IDisposable
                 {
                     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
                     timeout.CancelAfter(TimeSpan.FromSeconds(30));
-                    var request = new HttpRequestMessage(HttpMethod.Get, baseUrl + "/" + file.path.Replace(" ", "%20", StringComparison.Ordinal));
+                    var request = new HttpRequestMessage(HttpMethod.Get, baseUrl + "/" + file.path.Replace(" ", "%20"));
                     // Asks for bytes from existing onward. A 200 reply restarts at 0 and truncates
                     // the partial file.
                     if (existing > 0) request.Headers.Range = new(existing, null);
@@ -293,13 +307,14 @@ public sealed class Patcher : IDisposable
                         start = 0;
                     }
                     // Content-Range must describe this file's full size and a consistent span
-                    // starting at start, e.g. bytes 100-199/200 gives Length 100 = 199 - 100 + 1.
-                    if (response.Content.Headers.ContentRange is { Length: { } length } range && (length != file.bytes || range.From is null || range.To is null || range.Length != range.To - range.From + 1 || range.From.Value != start))
+                    // starting at start, e.g. bytes 100-199/200 gives Length 200 and a body of
+                    // 100 = 199 - 100 + 1 bytes.
+                    if (response.Content.Headers.ContentRange is { Length: { } length } range && (length != file.bytes || range.From is null || range.To is null || response.Content.Headers.ContentLength != range.To - range.From + 1 || range.From.Value != start))
                         throw new PatchFailure("패치 서버가 예상과 다른 파일 조각을 보냈습니다.");
                     if (start == 0 && response.Content.Headers.ContentLength is { } eventLength && eventLength != file.bytes)
                         throw new PatchFailure("패치 서버가 예상과 다른 파일 크기를 보냈습니다.");
-                    await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
-                    await using var output = new FileStream(partial, start == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, 131072, true);
+                    using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
+                    using var output = new FileStream(partial, start == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, 131072, true);
                     var buffer = new byte[65536];
                     long sent = start;
                     while (true)

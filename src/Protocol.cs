@@ -8,6 +8,7 @@ namespace StoneAgeLauncher;
 /// ticks is a UTC last-write time.
 /// </summary>
 public sealed record Manifest(string format, long totalBytes, PatchFile[] files);
+public sealed record PatchFile(string path, long bytes, string sha256);
 public sealed record CacheEntry(string sha256, long ticks);
 public sealed record ProgressInfo(string Stage, int Files, int TotalFiles, long Bytes, long TotalBytes);
 public sealed record PatchTarget(string ResourceBaseUrl, string GameHost, string ExecutableName);
