@@ -197,7 +197,14 @@ public sealed class Patcher : IDisposable
         }
         // Repair skips hash reuse and checks every file. Client releases and a declined prompt
         // return 0 without syncing.
-        if (repair && (clientRelease || MessageBox.Show("서버 파일과 같아질 때까지 게임 파일을 다시 동기화합니다.", "게임 복구", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)) return 0;
+        // Under Mono the prompt is a form, which leaves a Windows Forms context on a pool thread
+        // that no message loop serves; the caller's context comes back so later awaits resume.
+        var context = SynchronizationContext.Current;
+        try
+        {
+            if (repair && (clientRelease || MessageBox.Show("서버 파일과 같아질 때까지 게임 파일을 다시 동기화합니다.", "게임 복구", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK)) return 0;
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
         var pending = new List<(PatchFile file, string target, FileInfo? info)>();
         for (var i = 0; i < manifest.files.Length; i++)
         {
