@@ -87,7 +87,8 @@ internal sealed class LauncherForm : Form
     private void Report(ProgressInfo p)
     {
         status.Text = p.Bytes > 0 ? $"{p.Stage} ({p.Bytes / 1024:N0} / {p.TotalBytes / 1024:N0} KB)" : $"{p.Stage} ({p.Files} / {p.TotalFiles})";
-        bar.Value = p.Bytes > 0 ? (int)(1000 * p.Bytes / Math.Max(1, p.TotalBytes)) : 1000 * p.Files / Math.Max(1, p.TotalFiles);
+        // Bytes of a retried download count again, so the share is capped at the bar's end.
+        bar.Value = (int)Math.Min(1000, p.Bytes > 0 ? 1000 * p.Bytes / Math.Max(1, p.TotalBytes) : 1000L * p.Files / Math.Max(1, p.TotalFiles));
     }
 
     private void Fail(string message)
