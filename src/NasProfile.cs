@@ -18,7 +18,7 @@ internal static class NasProfile
         string client = Path.GetFullPath(executable);
         // Only an existing file inside the install root may start; the separator suffix keeps a
         // sibling folder sharing the root's name prefix from passing.
-        if (!client.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(client)) throw new PatchFailure("검증한 게임 실행 파일을 찾지 못했습니다. 다시 확인을 눌러 주세요.");
+        if (!client.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(client)) throw new PatchFailure("검증한 게임 실행 파일을 찾지 못했습니다. 다시 확인을 눌러 주세요.");
         Directory.CreateDirectory(Path.Combine(root, "Logs"));
         var info = new ProcessStartInfo(client)
         {

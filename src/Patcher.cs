@@ -137,7 +137,7 @@ public sealed class Patcher : IDisposable
         var path = Path.GetFullPath(Path.Combine(root, relative));
         // Compares against root plus a separator so a sibling such as root + "x" cannot pass as
         // inside root.
-        if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new PatchFailure("잘못된 패치 경로입니다.");
+        if (!path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new PatchFailure("잘못된 패치 경로입니다.");
         if (!checkLinks) return path;
         if (File.Exists(path) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
             throw new PatchFailure("연결된 파일에는 패치를 설치할 수 없습니다.");
@@ -288,9 +288,9 @@ public sealed class Patcher : IDisposable
                 throw new PatchFailure("연결된 임시 파일에는 패치를 설치할 수 없습니다.");
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             var partialInfo = File.Exists(partial) ? new FileInfo(partial) : null;
-            // A partial file larger than the target cannot be a prefix of it, so it is discarded
-            // and the download restarts.
-            if (partialInfo?.Length > file.bytes) { File.Delete(partial); partialInfo = null; }
+            // A partial file larger than the target cannot be a prefix of it, and one as large has
+            // nothing left to ask for, so either is discarded and the download restarts.
+            if (partialInfo?.Length >= file.bytes) { File.Delete(partial); partialInfo = null; }
             bool ranged = partialInfo is { Length: > 0 };
             long existing = ranged ? partialInfo!.Length : 0;
             Exception? last = null;
@@ -328,6 +328,9 @@ public sealed class Patcher : IDisposable
                     {
                         var read = await input.ReadAsync(buffer, timeout.Token);
                         if (read == 0) break;
+                        // Each piece restarts the 30-second limit, so it cuts off a stalled download
+                        // and not a slow one.
+                        timeout.CancelAfter(TimeSpan.FromSeconds(30));
                         await output.WriteAsync(buffer.AsMemory(0, read), timeout.Token);
                         sent += read;
                         done += read;

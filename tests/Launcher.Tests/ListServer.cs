@@ -12,6 +12,8 @@ sealed class ListServer : IDisposable
     private readonly HttpListener listener = new();
     public readonly Dictionary<string, byte[]> Files = new();
     public readonly List<string> Ranges = new();
+    /// <summary>A pause after each 1 KiB piece of a body, for a slow but steady server.</summary>
+    public int PauseMs;
     public string Url { get; }
 
     public ListServer()
@@ -58,7 +60,11 @@ sealed class ListServer : IDisposable
                     response.AddHeader("Content-Range", $"bytes {from}-{data.Length - 1}/{data.Length}");
                 }
                 response.ContentLength64 = data.Length - from;
-                await response.OutputStream.WriteAsync(data, (int)from, (int)(data.Length - from));
+                for (var at = (int)from; at < data.Length; at += 1024)
+                {
+                    await response.OutputStream.WriteAsync(data, at, Math.Min(1024, data.Length - at));
+                    await Task.Delay(PauseMs);
+                }
             }
             response.Close();
         }

@@ -60,6 +60,19 @@ public class PatcherRulesTests
     }
 
     [Fact]
+    public async Task ASlowButSteadyDownloadIsNotCutOff()
+    {
+        using var server = new ListServer { PauseMs = 1000 };
+        var data = new byte[33 * 1024];
+        server.Publish("manifest.json", "sa-pc-resources-v1", new() { ["SAOriginClient/slow.bin"] = data });
+        var dir = LauncherJobTests.NewDir();
+        using var patcher = Resources(dir, server);
+        Assert.Equal(1, await patcher.Run(false, CancellationToken.None));
+        Assert.Empty(server.Ranges);
+        Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "SAOriginClient", "slow.bin")));
+    }
+
+    [Fact]
     public void GameStartRefusesAnExecutableOutsideTheRootOrMissing()
     {
         var root = LauncherJobTests.NewDir();
