@@ -19,9 +19,10 @@ public class StandInTests
     {
         var dir = LauncherJobTests.NewDir();
         // A complete .part, as a run stopped while hashing it leaves, must not be resumed past its end.
-        var partial = Path.Combine(dir, Listed("manifest.json")[0] + ".part");
+        var resource = Listed("manifest.json")[0];
+        var partial = Path.Combine(dir, resource + ".part");
         Directory.CreateDirectory(Path.GetDirectoryName(partial)!);
-        File.Copy(Path.Combine(Site, Listed("manifest.json")[0]), partial);
+        File.Copy(Path.Combine(Site, resource), partial);
         Assert.Equal(0, LauncherJobTests.Launch("--verify", dir, dir + ".json"));
         var result = LauncherJobTests.Read(dir + ".json");
         Assert.True(result.GetProperty("ok").GetBoolean());
