@@ -228,9 +228,9 @@ public sealed class Patcher : IDisposable
             // Cache hit: same size, same hash in the list, and the same last-write ticks. Any
             // touch to the file forces a rehash.
             if (info?.Length == file.bytes
-                && cache.TryGetValue(file.path, out var cachedHash)
-                && cachedHash.sha256 == file.sha256
-                && cachedHash.ticks == info.LastWriteTimeUtc.Ticks)
+                && cache.TryGetValue(file.path, out var cached)
+                && cached.sha256 == file.sha256
+                && cached.ticks == info.LastWriteTimeUtc.Ticks)
             {
                 ReusedFiles++;
                 continue;
@@ -318,7 +318,7 @@ public sealed class Patcher : IDisposable
                     // 100 = 199 - 100 + 1 bytes.
                     if (response.Content.Headers.ContentRange is { Length: { } length } range && (length != file.bytes || range.From is null || range.To is null || response.Content.Headers.ContentLength != range.To - range.From + 1 || range.From.Value != start))
                         throw new PatchFailure("패치 서버가 예상과 다른 파일 조각을 보냈습니다.");
-                    if (start == 0 && response.Content.Headers.ContentLength is { } eventLength && eventLength != file.bytes)
+                    if (start == 0 && response.Content.Headers.ContentLength is { } contentLength && contentLength != file.bytes)
                         throw new PatchFailure("패치 서버가 예상과 다른 파일 크기를 보냈습니다.");
                     using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
                     using var output = new FileStream(partial, start == 0 ? FileMode.Create : FileMode.Append, FileAccess.Write, FileShare.None, 131072, true);

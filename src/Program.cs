@@ -20,14 +20,14 @@ static class Program
             if (args.Length == 5 && args[0] == "--patch-test")
             {
                 // Constructed before the folder exists, so the constructor must not depend on it.
-                using var client = new Patcher(args[3], _ => { }, args[2], args[1].StartsWith("client", StringComparison.Ordinal), NasProfile.Target);
+                using var patcher = new Patcher(args[3], _ => { }, args[2], args[1].StartsWith("client", StringComparison.Ordinal), NasProfile.Target);
                 try
                 {
                     Directory.CreateDirectory(args[3]);
-                    var result = Task.Run(() => client.Run(args[1].EndsWith("-repair", StringComparison.Ordinal), CancellationToken.None)).GetAwaiter().GetResult();
+                    var result = Task.Run(() => patcher.Run(args[1].EndsWith("-repair", StringComparison.Ordinal), CancellationToken.None)).GetAwaiter().GetResult();
                     // The result file is always written, with ok false and exit code 1 on failure,
                     // so a caller reads the outcome from the file rather than a dialog.
-                    File.WriteAllText(args[4], JsonSerializer.Serialize(new { ok = true, result, client.ReusedFiles, client.HashedFiles, client.CacheWrites, client.ReleaseExecutable }));
+                    File.WriteAllText(args[4], JsonSerializer.Serialize(new { ok = true, result, patcher.ReusedFiles, patcher.HashedFiles, patcher.CacheWrites, patcher.ReleaseExecutable }));
                 }
                 catch (Exception ex)
                 {
