@@ -258,12 +258,9 @@ public sealed class Patcher : IDisposable
         try { await WriteCacheIfNeeded(); } catch (PatchFailure) { throw; } catch { }
 
         long done = 0;
-        foreach (var item in pending)
+        foreach (var (file, target, info) in pending)
         {
             cancel.ThrowIfCancellationRequested();
-            var file = item.file;
-            var target = item.target;
-            var info = item.info;
             if (repair)
             {
                 HashedFiles++;
@@ -291,8 +288,7 @@ public sealed class Patcher : IDisposable
             // A partial file larger than the target cannot be a prefix of it, and one as large has
             // nothing left to ask for, so either is discarded and the download restarts.
             if (partialInfo?.Length >= file.bytes) { File.Delete(partial); partialInfo = null; }
-            bool ranged = partialInfo is { Length: > 0 };
-            long existing = ranged ? partialInfo!.Length : 0;
+            long existing = partialInfo?.Length ?? 0;
             Exception? last = null;
             for (int attempt = 0; attempt < 6; attempt++)
             {
