@@ -30,7 +30,7 @@ internal static class NasProfile
         foreach (var name in info.Environment.Keys.Where(k => k.StartsWith("SA_", StringComparison.OrdinalIgnoreCase)).ToArray()) info.Environment.Remove(name);
         // ArgumentList quotes each entry separately, so a log path with spaces stays one argument;
         // "0" is the value of -screen-fullscreen.
-        foreach (var argument in new[] { "--host=" + Host, "--port=12345", "--account-register-url=" + Api + "/api/accounts/register", "-screen-fullscreen", "0", "-screen-width", "1280", "-screen-height", "720", "-logFile", Path.Combine(root, "Logs", "player.log") }) info.ArgumentList.Add(argument);
+        foreach (var argument in new[] { "--host=" + Host, "--port=" + Patcher.Port, "--account-register-url=" + Api + "/api/accounts/register", "-screen-fullscreen", "0", "-screen-width", "1280", "-screen-height", "720", "-logFile", Path.Combine(root, "Logs", "player.log") }) info.ArgumentList.Add(argument);
         info.Environment["SA_ORIGIN_CLIENT_ROOT"] = Path.Combine(root, "SAOriginClient");
         info.Environment["SA_CLASSIC_UI"] = "0";
         info.Environment["SA_ACCOUNT_REGISTER_URL"] = Api + "/api/accounts/register";
