@@ -19,17 +19,17 @@ public class StandInTests
     {
         var dir = LauncherJobTests.NewDir();
         // A complete .part, as a run stopped while hashing it leaves, must not be resumed past its end.
-        var resource = Listed("manifest.json")[0];
-        var partial = Path.Combine(dir, resource + ".part");
+        var resources = Listed("manifest.json");
+        var partial = Path.Combine(dir, resources[0] + ".part");
         Directory.CreateDirectory(Path.GetDirectoryName(partial)!);
-        File.Copy(Path.Combine(Site, resource), partial);
+        File.Copy(Path.Combine(Site, resources[0]), partial);
         Assert.Equal(0, LauncherJobTests.Launch("--verify", dir, dir + ".json"));
         var result = LauncherJobTests.Read(dir + ".json");
         Assert.True(result.GetProperty("ok").GetBoolean());
         Assert.Equal(Listed("client-release.json").Length, result.GetProperty("clientFiles").GetInt32());
-        Assert.Equal(Listed("manifest.json").Length, result.GetProperty("resourceFiles").GetInt32());
+        Assert.Equal(resources.Length, result.GetProperty("resourceFiles").GetInt32());
         Assert.Equal("NAS", result.GetProperty("source").GetString());
-        Assert.All(Listed("client-release.json").Concat(Listed("manifest.json")), path => Assert.True(File.Exists(Path.Combine(dir, path)), path));
+        Assert.All(Listed("client-release.json").Concat(resources), path => Assert.True(File.Exists(Path.Combine(dir, path)), path));
     }
 
     [Fact]
